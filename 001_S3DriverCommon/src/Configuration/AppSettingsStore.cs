@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using S3Driver.Common.Licensing;
 using S3Driver.Common.Models;
 
 namespace S3Driver.Common.Configuration;
@@ -45,6 +46,17 @@ public sealed class AppSettingsStore
     public string? LoadDepartment() => Load<string>("Department");
 
     public void SaveDepartment(string? department) => Save("Department", department);
+
+    public LicenseState LoadLicenseState() => Load<LicenseState>("LicenseState") ?? new LicenseState();
+
+    public void SaveLicenseState(LicenseState state) => Save("LicenseState", state);
+
+    /// <summary>
+    /// The policy last fetched from the license server; with none, a policy that allows all.
+    /// </summary>
+    public LicensePolicy LoadCachedPolicy() => Load<LicensePolicy>("CachedPolicy") ?? new LicensePolicy();
+
+    public void SaveCachedPolicy(LicensePolicy policy) => Save("CachedPolicy", policy);
 
     public S3PricingSettings LoadPricing() => Load<S3PricingSettings>("Pricing") ?? new S3PricingSettings();
 

@@ -1,0 +1,9 @@
+namespace S3Driver.Common.Licensing;
+
+public enum LicenseActivationResult
+{
+    Success,
+    InvalidKey,
+    NoSeatsAvailable,
+    Unreachable
+}

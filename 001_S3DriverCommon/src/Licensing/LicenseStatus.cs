@@ -1,0 +1,8 @@
+namespace S3Driver.Common.Licensing;
+
+public enum LicenseStatus
+{
+    Trial,
+    Active,
+    Expired
+}
