@@ -34,7 +34,13 @@ public sealed class S3StorageClient : IS3StorageClient, IDisposable
     {
         _settings = settings;
         var region = string.IsNullOrWhiteSpace(settings.Region) ? "us-east-1" : settings.Region.Trim();
-        var config = new AmazonS3Config { SignatureVersion = settings.SignatureVersion == Models.SignatureVersion.V2 ? "2" : "4" };
+        var config = new AmazonS3Config
+        {
+            // Standard retries give up within seconds, so a save made offline is queued promptly
+            // rather than after the legacy mode's half-minute back-off.
+            RetryMode = RequestRetryMode.Standard,
+            SignatureVersion = settings.SignatureVersion == Models.SignatureVersion.V2 ? "2" : "4"
+        };
         if (settings.Transfer.TransferAccelerationEnabled)
         {
             // The accelerate endpoint is AWS's own and takes the bucket in the host name, so it
