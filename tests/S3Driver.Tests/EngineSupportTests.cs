@@ -32,6 +32,9 @@ public class EngineSupportTests
         Assert.Null(cache.TryGet("a.txt", "etag-1"));
         cache.Remove("a.txt");
         Assert.Null(cache.TryGet("a.txt", "etag-2"));
+
+        Directory.Delete(dir.Path, recursive: true); // the drive dialog's Clear cache, while mounted
+        Assert.Equal("hello", File.ReadAllText(cache.Put("a.txt", "etag-3", new MemoryStream("hello"u8.ToArray()))));
     }
 
     [Fact]

@@ -55,6 +55,8 @@ public sealed class DiskContentCache
     {
         lock (_lock)
         {
+            // The folder may have been cleared from the drive dialog while the drive is mounted.
+            Directory.CreateDirectory(_root);
             var path = PathFor(key, validationToken);
             // Content read from this very file is already what the file holds.
             if (content is not FileStream { Name: var source } || Path.GetFullPath(source) != Path.GetFullPath(path))
@@ -81,6 +83,7 @@ public sealed class DiskContentCache
     {
         lock (_lock)
         {
+            Directory.CreateDirectory(_root);
             foreach (var path in Directory.GetFiles(_root, Hash(key) + "-*"))
             {
                 TryDelete(path);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using S3Driver.Common.Models;
 using S3Driver.SettingsApp.Localization;

@@ -141,7 +141,7 @@ public partial class LicenseWindow : Window
     {
         if (date is null) {
             return string.Empty;
-        } else if (Strings.Current == Strings.Culture.English) {
+        } else if (Strings.Current == UiLanguage.English) {
             // For example, a date in March of 2025 shows as "March 5, 2025" in English and
             // "2025年3月5日" otherwise.
             return date.Value.ToString("MMMM d, yyyy", CultureInfo.GetCultureInfo("en-US"));
