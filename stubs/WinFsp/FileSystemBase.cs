@@ -10,7 +10,7 @@ namespace Fsp;
 
 public class FileSystemBase
 {
-    protected const int StatusInvalidDeviceRequest = unchecked((int)0xC0000010);
+    private const int StatusInvalidDeviceRequest = unchecked((int)0xC0000010);
 
     public virtual int ExceptionHandler(Exception ex) => unchecked((int)0xC00000E9);
 
