@@ -546,10 +546,10 @@ internal sealed class S3FileSystem : FileSystemBase
         var desc = (S3FileDesc)FileDesc;
         if (desc.IsDirectory)
         {
-            // Any object under "key/" blocks the delete, except the directory's own marker object,
-            // which the listing returns too.
+            // Any object under "key/" blocks the delete, and that can include the directory's own
+            // marker object if the listing returns it.
             var children = _s3.ListObjectsAsync(desc.Key + "/").GetAwaiter().GetResult();
-            if (children.Any(c => c.Key != desc.Key + "/")) return unchecked((int)0xC0000101); // directory not empty
+            if (children.Count > 0) return unchecked((int)0xC0000101); // directory not empty
         }
         return 0;
     }
@@ -655,7 +655,7 @@ internal sealed class S3FileSystem : FileSystemBase
         var prefix = directoryKey.Length == 0 ? string.Empty : directoryKey + "/";
         foreach (var child in GetChildren(prefix).OrderBy(c => c.Key, StringComparer.OrdinalIgnoreCase))
         {
-            var name = child.Key.Substring(prefix.Length).TrimEnd('/');
+            var name = S3PathUtil.FileName(child.Key);
             // A child whose name comes out empty, such as the directory's own "prefix/" marker, is
             // skipped.
             if (name.Length == 0) continue;

@@ -29,7 +29,7 @@ public class S3StorageClientTests
         Assert.Equal(8, root.Single(o => o.Key == "top.txt").Size);
 
         var docs = await client.ListObjectsAsync("docs/");
-        Assert.Equal(["docs/", "docs/a.txt", "docs/sub/"], docs.Select(o => o.Key).Order());
+        Assert.Equal(["docs/a.txt", "docs/sub/"], docs.Select(o => o.Key).Order());
         Assert.Equal(["docs/a.txt", "docs/sub/b.txt"], (await client.ListAllKeysAsync("docs/")).Order());
     }
 
@@ -55,21 +55,23 @@ public class S3StorageClientTests
     }
 
     [Fact]
-    public async Task Versions_AreListedForTheExactKey_AndAnOlderOneIsRestored()
+    public async Task Versions_OfADeletedKey_AreListedWithoutTheDeleteMarker_AndEachRestores()
     {
         using var client = new S3StorageClient(S3TestServer.NewBucket(versioning: true));
         await client.PutObjectAsync("v.txt", Text("first"));
         await client.PutObjectAsync("v.txt", Text("second"));
         await client.PutObjectAsync("v.txt.bak", Text("other key"));
+        await client.DeleteObjectAsync("v.txt");
 
         var versions = await client.ListVersionsAsync("v.txt");
-        Assert.Equal(2, versions.Count);
-        var older = versions.Single(v => !v.IsLatest);
-        Assert.Equal(5, older.Size);
-
-        await client.RestoreVersionAsync("v.txt", older.VersionId);
-        Assert.Equal("first", await ReadAll(await client.GetObjectStreamAsync("v.txt")));
-        Assert.Equal(3, (await client.ListVersionsAsync("v.txt")).Count);
+        Assert.Equal([5L, 6L], versions.Select(v => v.Size).Order());
+        var restored = new List<string>();
+        foreach (var version in versions)
+        {
+            await client.RestoreVersionAsync("v.txt", version.VersionId);
+            restored.Add(await ReadAll(await client.GetObjectStreamAsync("v.txt")));
+        }
+        Assert.Equal(["first", "second"], restored.Order());
     }
 
     [Fact]

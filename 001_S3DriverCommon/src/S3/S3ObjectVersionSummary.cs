@@ -9,8 +9,4 @@ public sealed class S3ObjectVersionSummary
     public long Size { get; init; }
     public DateTime LastModified { get; init; }
     public bool IsLatest { get; init; }
-    /// <summary>
-    /// Delete markers carry no object data, so Size is expected to be zero for them.
-    /// </summary>
-    public bool IsDeleteMarker { get; init; }
 }

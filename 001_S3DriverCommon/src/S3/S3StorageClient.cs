@@ -122,7 +122,8 @@ public sealed class S3StorageClient : IS3StorageClient, IDisposable
         {
             response = await _client.ListObjectsV2Async(request, ct);
             result.AddRange(response.CommonPrefixes.Select(p => new S3ObjectSummary { Key = p, IsPrefix = true }));
-            result.AddRange(response.S3Objects.Select(o => new S3ObjectSummary
+            // The prefix's own marker object is not one of its children.
+            result.AddRange(response.S3Objects.Where(o => o.Key != prefix).Select(o => new S3ObjectSummary
             {
                 Key = o.Key,
                 Size = o.Size,
@@ -285,14 +286,14 @@ public sealed class S3StorageClient : IS3StorageClient, IDisposable
         do
         {
             response = await _client.ListVersionsAsync(request, ct);
-            // The prefix also matches longer keys; only this exact key's versions are kept.
-            result.AddRange(response.Versions.Where(v => v.Key == key).Select(v => new S3ObjectVersionSummary
+            // The prefix also matches longer keys; only this exact key's versions are kept, without
+            // its delete markers.
+            result.AddRange(response.Versions.Where(v => v.Key == key && !v.IsDeleteMarker).Select(v => new S3ObjectVersionSummary
             {
                 VersionId = v.VersionId,
                 Size = v.Size,
                 LastModified = v.LastModified.ToUniversalTime(),
-                IsLatest = v.IsLatest,
-                IsDeleteMarker = v.IsDeleteMarker
+                IsLatest = v.IsLatest
             }));
             request.KeyMarker = response.NextKeyMarker;
             request.VersionIdMarker = response.NextVersionIdMarker;

@@ -197,10 +197,10 @@ public partial class VersionHistoryWindow : Window
             // The version id comes from the grid row, and the key from the file selected when the
             // list was loaded.
             await _client.RestoreVersionAsync(_selectedKey, row.VersionId);
-            StatusText.Text = Strings.Get("VersionRestoreDone");
 
             // Refresh the version list so the restored version shows as current.
             ItemsList_SelectionChanged(this, null!);
+            StatusText.Text = Strings.Get("VersionRestoreDone");
         }
         catch (Exception ex)
         {
