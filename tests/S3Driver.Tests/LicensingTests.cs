@@ -41,6 +41,29 @@ public class LicensingTests
         Assert.Equal(LicenseActivationResult.Unreachable, service.Activate("ANY-KEY"));
     }
 
+    [Theory]
+    [InlineData("")]
+    [InlineData("http://bad host:1")]
+    [InlineData("ftp://127.0.0.1:1")]
+    public void StoredKey_WithABlankOrUnusableUrl_RunsItsGrace_AndIsExpiredOnceItHasPassed(string serverUrl)
+    {
+        using var dir = new TempDir();
+        var store = new AppSettingsStore(dir.File("app-settings.json"));
+        store.SaveLicenseState(new LicenseState { LicenseKey = "KEY", ExpiresAtUtc = DateTime.UtcNow.AddDays(300) });
+        using var service = new RemoteLicenseService(serverUrl, store);
+
+        service.FetchPolicy();
+        var info = service.GetInfo();
+        Assert.Equal(LicenseStatus.Active, info.Status);
+        Assert.True(info.IsGraceLicense);
+        Assert.Equal(3, info.RemainingDays);
+
+        var state = store.LoadLicenseState();
+        state.GraceStartedUtc = DateTime.UtcNow.AddHours(-73);
+        store.SaveLicenseState(state);
+        Assert.Equal(LicenseStatus.Expired, service.GetInfo().Status);
+    }
+
     [Fact]
     public void Activate_IsRefusedByTheStandIn_AndUnreachableOnAClosedPort()
     {

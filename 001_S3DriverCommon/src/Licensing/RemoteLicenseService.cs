@@ -11,10 +11,10 @@ using Serilog;
 namespace S3Driver.Common.Licensing;
 
 /// <summary>
-/// License service that talks JSON over HTTP to the configured license server. A blank server
-/// URL is local trial mode: the trial runs from the first run and then expires. Only the server
-/// can activate a license; an activated license stays Active until the expiry the server gave,
-/// and while the server cannot be reached it runs as a 72-hour grace license, Expired after that.
+/// License service that talks JSON over HTTP to the configured license server. Without a license
+/// the trial runs from the first run and then expires. Only the server can activate a license; an
+/// activated license stays Active until the expiry the server gave, and while the server cannot be
+/// reached (or its URL is blank) it runs as a 72-hour grace license, Expired after that.
 /// Reports are best effort and never throw.
 /// </summary>
 public sealed class RemoteLicenseService : ILicenseService, IDisposable
@@ -93,20 +93,25 @@ public sealed class RemoteLicenseService : ILicenseService, IDisposable
     {
         get
         {
-            string? saved;
-            try
-            {
-                saved = File.Exists(ImageDeploymentKeyPath) ? File.ReadAllText(ImageDeploymentKeyPath).Trim() : null;
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                saved = null;
-            }
-            if (string.IsNullOrEmpty(saved))
+            var saved = SavedImageDeploymentKey();
+            if (saved is null)
             {
                 return ImageDeploymentKeyState.Missing;
             }
             return saved == _store.LoadLicenseState().LicenseKey ? ImageDeploymentKeyState.LocalSeat : ImageDeploymentKeyState.Stale;
+        }
+    }
+
+    private static string? SavedImageDeploymentKey()
+    {
+        try
+        {
+            var saved = File.Exists(ImageDeploymentKeyPath) ? File.ReadAllText(ImageDeploymentKeyPath).Trim() : null;
+            return string.IsNullOrEmpty(saved) ? null : saved;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 
@@ -190,15 +195,16 @@ public sealed class RemoteLicenseService : ILicenseService, IDisposable
     }
 
     /// <summary>
-    /// Caches the server's policy, then has the server confirm an activated license: a
-    /// confirmation renews its expiry and ends any grace period, no answer starts one, and a
-    /// refusal ends the license now.
+    /// With no license yet, first asks the server to activate the saved image deployment key.
+    /// Then caches the server's policy and has the server confirm an activated license: a
+    /// confirmation renews its expiry and ends any grace period, no answer (a blank or unusable
+    /// URL too) starts one, and a refusal ends the license now.
     /// </summary>
     public void FetchPolicy()
     {
-        if (_serverUrl.Length == 0)
+        if (_store.LoadLicenseState().LicenseKey is null && SavedImageDeploymentKey() is { } imageKey)
         {
-            return;
+            Activate(imageKey);
         }
 
         var key = _store.LoadLicenseState().LicenseKey;
@@ -307,7 +313,8 @@ public sealed class RemoteLicenseService : ILicenseService, IDisposable
     private static int DaysUntil(DateTime end, DateTime now) => Math.Max(0, (int)Math.Ceiling((end - now).TotalDays));
 
     /// <summary>
-    /// The server's answer, or null when there is no server or it could not be reached.
+    /// The server's answer, or null when there is no server, its URL cannot make a request, or it
+    /// could not be reached.
     /// </summary>
     private HttpResponseMessage? Post(string path, object body)
     {
@@ -320,7 +327,8 @@ public sealed class RemoteLicenseService : ILicenseService, IDisposable
         {
             return _http.Send(new HttpRequestMessage(HttpMethod.Post, $"{_serverUrl}/{path}") { Content = Json(body) });
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
+                                       or UriFormatException or NotSupportedException)
         {
             Log.Warning(ex, "License server request {Path} failed", path);
             return null;
