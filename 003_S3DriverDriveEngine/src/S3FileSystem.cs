@@ -156,7 +156,7 @@ internal sealed class S3FileSystem : FileSystemBase
         if (_settings.ReadOnly) return unchecked((int)0xC00000A2); // STATUS_MEDIA_WRITE_PROTECTED
 
         var key = S3PathUtil.ToKey(FileName);
-        var isDirectory = (CreateOptions & Interop.NtConst.FileDirectoryFile) != 0;
+        var isDirectory = (CreateOptions & FILE_DIRECTORY_FILE) != 0;
         var desc = new S3FileDesc { Key = key, IsDirectory = isDirectory };
 
         if (isDirectory)

@@ -10,6 +10,7 @@ namespace Fsp;
 
 public class FileSystemBase
 {
+    public const uint FILE_DIRECTORY_FILE = 0x00000001;
     private const int StatusInvalidDeviceRequest = unchecked((int)0xC0000010);
 
     public virtual int ExceptionHandler(Exception ex) => unchecked((int)0xC00000E9);

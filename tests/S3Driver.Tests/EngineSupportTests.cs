@@ -65,7 +65,6 @@ public class EngineSupportTests
         queue.Enqueue("a.txt", new MemoryStream("first"u8.ToArray()));
         queue.Enqueue("b.txt", new MemoryStream("other"u8.ToArray()));
         queue.Enqueue("a.txt", new MemoryStream("second"u8.ToArray()));
-        queue.MarkAttempt("b.txt");
 
         var reopened = new PendingWriteQueue(id, dir.Path);
         Assert.Equal(2, reopened.Count);

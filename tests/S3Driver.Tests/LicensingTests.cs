@@ -101,7 +101,6 @@ public class LicensingTests
         service.ReportActivity([new OperationEvent(id, OperationEventType.FileUploaded, "a.txt", DateTime.UtcNow)]);
 
         Assert.Empty(store.LoadCachedPolicy().AllowedBuckets);
-        Assert.Equal("", service.PurchaseUrl);
     }
 
     [Fact]

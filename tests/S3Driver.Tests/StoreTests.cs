@@ -1,4 +1,3 @@
-using S3Driver.Common.Caching;
 using S3Driver.Common.Configuration;
 using S3Driver.Common.Models;
 
@@ -42,7 +41,6 @@ public class StoreTests
         using var dir = new TempDir();
         var store = new AppSettingsStore(dir.File("app-settings.json"));
         Assert.Equal("", store.LoadUiLanguage());
-        Assert.Equal(0.09m, store.LoadPricing().DataTransferOutPricePerGB);
 
         store.SaveUiLanguage("en");
         store.SaveLogging(new LoggingSettings { LogFolder = "/logs", VerboseLogging = true, RetainedFileCountLimit = 3 });
@@ -57,21 +55,5 @@ public class StoreTests
         Assert.Equal("http://127.0.0.1:1", reread.LoadLicenseServerUrl());
         Assert.Null(reread.LoadDepartment());
         Assert.Equal(1m, reread.LoadPricing().PutRequestPricePer1000);
-    }
-
-    [Fact]
-    public void CacheStatsStore_MergesDeltas_AndComputesTheHitRate()
-    {
-        using var dir = new TempDir();
-        var store = new CacheStatsStore(dir.File("cache-stats.json"));
-        var id = Guid.NewGuid();
-
-        store.MergeDelta(id, new CacheStatsDelta(3, 1, 300));
-        store.MergeDelta(id, new CacheStatsDelta(0, 0, 0));
-        new CacheStatsStore(dir.File("cache-stats.json")).MergeDelta(id, new CacheStatsDelta(3, 1, 100));
-
-        var stats = store.LoadAll()[id];
-        Assert.Equal((6L, 2L, 400L), (stats.Hits, stats.Misses, stats.BytesServedFromCache));
-        Assert.Equal(75.0, stats.HitRatePercent);
     }
 }

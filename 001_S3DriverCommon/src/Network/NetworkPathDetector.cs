@@ -6,18 +6,13 @@ using S3Driver.Common.S3;
 namespace S3Driver.Common.Network;
 
 /// <summary>
-/// Tells whether a drive's traffic goes through its proxy, stays on this PC, stays in a private
-/// network, or crosses the internet, from the endpoint host's resolved address.
+/// Tells whether a drive's traffic stays on this PC, stays in a private network, or crosses the
+/// internet, from the endpoint host's resolved address.
 /// </summary>
 public static class NetworkPathDetector
 {
     public static async Task<NetworkPath> DetectAsync(S3ConnectionSettings settings)
     {
-        if (settings.Proxy is { Enabled: true } proxy)
-        {
-            return new NetworkPath($"プロキシ経由 ({proxy.Host}:{proxy.Port})");
-        }
-
         var host = S3StorageClient.EndpointUri(settings).Host;
         var address = IPAddress.TryParse(host, out var literal)
             ? literal
