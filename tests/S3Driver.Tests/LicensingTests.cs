@@ -45,7 +45,7 @@ public class LicensingTests
     [InlineData("")]
     [InlineData("http://bad host:1")]
     [InlineData("ftp://127.0.0.1:1")]
-    public void StoredKey_WithABlankOrUnusableUrl_RunsItsGrace_AndIsExpiredOnceItHasPassed(string serverUrl)
+    public async Task StoredKey_WithABlankOrUnusableUrl_RunsItsGrace_AndIsExpiredOnceItHasPassed(string serverUrl)
     {
         using var dir = new TempDir();
         var store = new AppSettingsStore(dir.File("app-settings.json"));
@@ -62,6 +62,7 @@ public class LicensingTests
         state.GraceStartedUtc = DateTime.UtcNow.AddHours(-73);
         store.SaveLicenseState(state);
         Assert.Equal(LicenseStatus.Expired, service.GetInfo().Status);
+        Assert.False((await service.ReportEscrowAsync(Guid.NewGuid(), "D", "pass")).Item1);
     }
 
     [Fact]

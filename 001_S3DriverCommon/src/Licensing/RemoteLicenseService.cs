@@ -304,7 +304,8 @@ public sealed class RemoteLicenseService : ILicenseService, IDisposable
             return response.IsSuccessStatusCode ? (true, string.Empty) : (false, $"HTTP {(int)response.StatusCode}");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException
-                                       or ArgumentException or CryptographicException)
+                                       or ArgumentException or CryptographicException
+                                       or UriFormatException or NotSupportedException)
         {
             return (false, ex.Message);
         }
