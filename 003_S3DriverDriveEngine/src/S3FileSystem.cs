@@ -546,8 +546,8 @@ internal sealed class S3FileSystem : FileSystemBase
         var desc = (S3FileDesc)FileDesc;
         if (desc.IsDirectory)
         {
-            // Any object under "key/" blocks the delete, and that can include the directory's own
-            // marker object if the listing returns it.
+            // Any object under "key/" blocks the delete; the listing leaves out the directory's
+            // own marker object.
             var children = _s3.ListObjectsAsync(desc.Key + "/").GetAwaiter().GetResult();
             if (children.Count > 0) return unchecked((int)0xC0000101); // directory not empty
         }
@@ -561,6 +561,8 @@ internal sealed class S3FileSystem : FileSystemBase
         var desc = (S3FileDesc)FileDesc;
         var oldKey = S3PathUtil.ToKey(FileName);
         var newKey = S3PathUtil.ToKey(NewFileName);
+        if (!ReplaceIfExists && TryStat(newKey, out _, out _, out _))
+            return unchecked((int)0xC0000035); // STATUS_OBJECT_NAME_COLLISION
 
         if (desc.IsDirectory)
         {
@@ -575,9 +577,13 @@ internal sealed class S3FileSystem : FileSystemBase
                 _s3.CopyObjectAsync(child, target).GetAwaiter().GetResult();
                 _s3.DeleteObjectAsync(child).GetAwaiter().GetResult();
             }
-            // The directory's own marker object is moved last, after its children.
-            _s3.CopyObjectAsync(oldPrefix, newPrefix).GetAwaiter().GetResult();
-            _s3.DeleteObjectAsync(oldPrefix).GetAwaiter().GetResult();
+            // The directory's own marker object, where it has one, is moved last, after its
+            // children.
+            if (_s3.ObjectExistsAsync(oldPrefix).GetAwaiter().GetResult())
+            {
+                _s3.CopyObjectAsync(oldPrefix, newPrefix).GetAwaiter().GetResult();
+                _s3.DeleteObjectAsync(oldPrefix).GetAwaiter().GetResult();
+            }
         }
         else
         {
@@ -670,7 +676,7 @@ internal sealed class S3FileSystem : FileSystemBase
             else
             {
                 FillFileInfo(ref info, child.Size, child.LastModified, offlineHint: true);
-                _statCache.Set(prefix + name, new StatEntry(false, child.Size, child.LastModified, null));
+                _statCache.Set(prefix + name, new StatEntry(false, child.Size, child.LastModified, child.ETag));
             }
             yield return (name, info);
         }
@@ -773,7 +779,7 @@ internal sealed class S3FileSystem : FileSystemBase
 
     /// <summary>
     /// Lock-protected content acquisition. With an enabled disk content cache the
-    /// desc receives a read-write handle to a validated cached copy (ETag check);
+    /// desc receives a read-write handle to its own copy of the validated cached file (ETag check);
     /// otherwise a MemoryStream is built from the downloaded object.
     /// </summary>
     private void EnsureMaterialized(S3FileDesc desc)
@@ -791,12 +797,15 @@ internal sealed class S3FileSystem : FileSystemBase
                 var cached = _contentCache.TryGet(desc.Key, validation);
                 if (cached != null)
                 {
-                    desc.ContentStream = new FileStream(cached, FileMode.Open,
+                    // The handle edits its own copy, so edits that are never uploaded do not
+                    // become the cache's copy of the remote content.
+                    var copy = Path.GetTempFileName();
+                    File.Copy(cached, copy, overwrite: true);
+                    desc.ContentStream = new FileStream(copy, FileMode.Open,
                         FileAccess.ReadWrite, FileShare.ReadWrite);
-                    desc.LocalCachePath = cached;
-                    // The cached file belongs to the cache, and this handle does not own it even
-                    // though it writes to it in place.
-                    desc.OwnsLocalCacheFile = false;
+                    desc.LocalCachePath = copy;
+                    // The copy belongs to this handle and is deleted when its content is released.
+                    desc.OwnsLocalCacheFile = true;
                     desc.Materialized = true;
                     return;
                 }
@@ -804,14 +813,16 @@ internal sealed class S3FileSystem : FileSystemBase
                 using (var download = new ThrottledStream(
                     _s3.GetObjectStreamAsync(desc.Key).GetAwaiter().GetResult(), _downloadLimiter))
                 {
-                    // The download is written into the cache, and the handle then opens the cached
-                    // file instead of keeping the downloaded bytes in memory.
+                    // The download is written into the cache, and the handle then opens its own
+                    // copy of the cached file instead of keeping the downloaded bytes in memory.
                     localPath = _contentCache.Put(desc.Key, validation, download);
                 }
-                desc.ContentStream = new FileStream(localPath, FileMode.Open,
+                var localCopy = Path.GetTempFileName();
+                File.Copy(localPath, localCopy, overwrite: true);
+                desc.ContentStream = new FileStream(localCopy, FileMode.Open,
                     FileAccess.ReadWrite, FileShare.ReadWrite);
-                desc.LocalCachePath = localPath;
-                desc.OwnsLocalCacheFile = false;
+                desc.LocalCachePath = localCopy;
+                desc.OwnsLocalCacheFile = true;
                 desc.Materialized = true;
                 _operationLog?.Record(_settings.Id, OperationEventType.FileDownloaded, desc.Key);
                 return;

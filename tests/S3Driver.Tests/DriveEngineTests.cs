@@ -73,7 +73,7 @@ public class DriveEngineTests
     }
 
     [Fact]
-    public async Task RenamingAndDeleting_MoveObjects_AndRefuseAFolderThatIsNotEmpty()
+    public async Task RenamingAndDeleting_MoveObjects_AndRefuseATakenNameAndAFolderThatIsNotEmpty()
     {
         using var drive = new WindowsPlayer(WindowsPlayer.NewDrive('R'));
         drive.WriteFile("\\a.txt", Utf8("a"));
@@ -103,6 +103,19 @@ public class DriveEngineTests
         Assert.Equal(NtStatus.Success, drive.FileSystem.CanDelete(null!, dir, "\\moved"));
         drive.CloseHandle(dir, WindowsPlayer.CleanupDelete);
         Assert.Equal(["b.txt"], await drive.Bucket.ListAllKeysAsync(""));
+
+        drive.WriteFile("\\c.txt", Utf8("c"));
+        Assert.Equal(NtStatus.Success, drive.Open("\\b.txt", out file));
+        Assert.Equal(NtStatus.ObjectNameCollision, drive.FileSystem.Rename(null!, file, "\\b.txt", "\\c.txt", false));
+        drive.CloseHandle(file);
+        Assert.Equal(("a", "c"), (await drive.ObjectText("b.txt"), await drive.ObjectText("c.txt")));
+
+        // A folder that only its objects' keys make, with no marker object of its own.
+        await drive.Bucket.PutObjectAsync("loose/x.txt", new MemoryStream(Utf8("x")));
+        Assert.Equal(NtStatus.Success, drive.Open("\\loose", out dir));
+        Assert.Equal(NtStatus.Success, drive.FileSystem.Rename(null!, dir, "\\loose", "\\tidy", false));
+        drive.CloseHandle(dir);
+        Assert.Equal(["b.txt", "c.txt", "tidy/x.txt"], (await drive.Bucket.ListAllKeysAsync("")).Order());
     }
 
     [Fact]
@@ -141,6 +154,16 @@ public class DriveEngineTests
         Assert.StartsWith("report (conflict ", conflict.ConflictKey);
         Assert.Equal("changed elsewhere", await drive.ObjectText("report.txt"));
         Assert.Equal("mineinal", await drive.ObjectText(conflict.ConflictKey));
+
+        // Opened just after its folder was listed, so its details come from the listing.
+        await drive.Bucket.PutObjectAsync("notes.txt", new MemoryStream(Utf8("first")));
+        drive.List("\\");
+        Assert.Equal(NtStatus.Success, drive.Open("\\notes.txt", out desc));
+        await drive.Bucket.PutObjectAsync("notes.txt", new MemoryStream(Utf8("second")));
+        Assert.Equal(NtStatus.Success, drive.Write(desc, 0, Utf8("mine")));
+        drive.CloseHandle(desc);
+        Assert.Equal(2, conflicts.Count);
+        Assert.Equal("second", await drive.ObjectText("notes.txt"));
     }
 
     [Fact]
@@ -176,7 +199,12 @@ public class DriveEngineTests
     {
         var settings = WindowsPlayer.NewDrive('A');
         settings.Anomaly = new DriveAnomalySettings { Enabled = true, MaxOperationsPerWindow = 2, WindowSeconds = 60 };
+        settings.Cache = new DriveCacheSettings { Enabled = true, MaxSizeMB = 8 };
         using var drive = new WindowsPlayer(settings);
+        // One file is already in the content cache when it is edited, the other is downloaded then.
+        string[] cachedFiles = ["\\cached.txt", "\\fresh.txt"];
+        foreach (var path in cachedFiles) await drive.Bucket.PutObjectAsync(path[1..], new MemoryStream(Utf8("remote")));
+        drive.ReadFile("\\cached.txt");
         var anomalies = new List<AnomalyDetectedInfo>();
         drive.Manager.AnomalyDetected += anomalies.Add;
         foreach (var name in new[] { "1", "2", "3" })
@@ -191,9 +219,16 @@ public class DriveEngineTests
         Assert.True(drive.Manager.IsDrivePausedByAnomaly(settings.Id));
         drive.WriteFile("\\blocked.txt", Utf8("dropped"));
         Assert.False(await drive.Bucket.ObjectExistsAsync("blocked.txt"));
+        foreach (var path in cachedFiles)
+        {
+            Assert.Equal(NtStatus.Success, drive.Open(path, out var edited));
+            Assert.Equal(NtStatus.Success, drive.Write(edited, 0, Utf8("EDITED")));
+            drive.CloseHandle(edited);
+        }
 
         drive.Manager.ResumeAfterAnomaly(settings.Id);
         Assert.False(drive.Manager.IsDrivePausedByAnomaly(settings.Id));
+        Assert.All(cachedFiles, path => Assert.Equal("remote", Encoding.UTF8.GetString(drive.ReadFile(path))));
         drive.WriteFile("\\after.txt", Utf8("kept"));
         Assert.Equal("kept", await drive.ObjectText("after.txt"));
     }
