@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace S3Driver.SettingsApp;
 
@@ -24,6 +25,12 @@ public static class SingleInstanceGuard
     /// instance could acquire the name.
     /// </summary>
     private static Mutex? _mutex;
+
+    /// <summary>
+    /// The Title set in MainWindow.xaml, which tells the main window apart from the process's
+    /// hidden helper windows.
+    /// </summary>
+    private const string MainWindowTitle = "S3Driver";
 
     /// <summary>
     /// Try to acquire the global single-instance mutex.
@@ -84,16 +91,24 @@ public static class SingleInstanceGuard
         {
             GetWindowThreadProcessId(hwnd, out uint pid);
             if (pid != processId) return true;
-            // This skips only windows that are both hidden and owned. Visible windows and hidden
-            // top-level windows are accepted, so the main window is still found while it is hidden
-            // to the tray.
-            if (!IsWindowVisible(hwnd) && GetWindow(hwnd, GW_OWNER) != IntPtr.Zero) return true;
+            // Visible windows are accepted. A hidden window is accepted only when it is the
+            // top-level main window, so the main window is still found while it is hidden to the
+            // tray and the process's hidden helper windows are skipped.
+            if (!IsWindowVisible(hwnd) && (GetWindow(hwnd, GW_OWNER) != IntPtr.Zero
+                || WindowTitle(hwnd) != MainWindowTitle)) return true;
             found = hwnd;
             // Returning false stops EnumWindows, so the first qualifying window in enumeration
             // order wins.
             return false; // stop enumeration
         }, IntPtr.Zero);
         return found;
+    }
+
+    private static string WindowTitle(IntPtr hwnd)
+    {
+        var title = new StringBuilder(256);
+        GetWindowText(hwnd, title, title.Capacity);
+        return title.ToString();
     }
 
     private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
@@ -106,6 +121,9 @@ public static class SingleInstanceGuard
 
     [DllImport("user32.dll")]
     private static extern bool IsWindowVisible(IntPtr hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
 
     [DllImport("user32.dll")]
     private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);

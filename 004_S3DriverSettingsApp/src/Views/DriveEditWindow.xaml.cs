@@ -199,7 +199,7 @@ public partial class DriveEditWindow : Window
     private async void Ok_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrWhiteSpace(DisplayNameBox.Text)
-            || DriveLetterBox.Text.Length != 1
+            || DriveLetterBox.Text.Length != 1 || !char.IsAsciiLetter(DriveLetterBox.Text[0])
             || string.IsNullOrWhiteSpace(EndpointBox.Text)
             || string.IsNullOrWhiteSpace(BucketBox.Text)
             || string.IsNullOrWhiteSpace(AccessKeyBox.Text))
@@ -343,6 +343,9 @@ public partial class DriveEditWindow : Window
         if (encryption is not null && encryption.Enabled && encryption.EscrowEnabled
             && passphrase is { Length: > 0 } && _licenseService is not null)
         {
+            // OK and Cancel are disabled while the report is awaited, so it is sent once and the
+            // dialog is not closed under it.
+            IsEnabled = false;
             (bool ok, string error) = await _licenseService.ReportEscrowAsync(Result.Id, Result.DisplayName, passphrase);
             if (!ok)
             {
@@ -356,8 +359,9 @@ public partial class DriveEditWindow : Window
         }
 
         // Setting DialogResult closes the dialog. This runs after the awaited escrow call, so the
-        // window stays open until that report returns.
-        DialogResult = true;
+        // window stays open until that report returns; a dialog closed from its title bar
+        // meanwhile is left closed.
+        if (IsVisible) DialogResult = true;
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -97,10 +97,15 @@ public partial class FileLinkWindow : Window
         _selectedKey = null;
         GenerateButton.IsEnabled = false;
         LinkText.Text = string.Empty;
+        ItemsList.ItemsSource = null;
 
+        var client = _client;
+        var prefix = _currentPrefix;
         try
         {
             var objects = await _client.ListObjectsAsync(_currentPrefix);
+            // A listing that a later drive or folder has replaced is dropped.
+            if (client != _client || prefix != _currentPrefix) return;
             // Folders sort before files, then by key. Name is the last path segment, so "a/b/"
             // shows as "b" and "a/b/c.txt" as "c.txt".
             ItemsList.ItemsSource = objects
@@ -181,11 +186,13 @@ public partial class FileLinkWindow : Window
         // selection exists.
         var hours = int.Parse((string)((ComboBoxItem)ExpiryBox.SelectedItem).Tag);
         var useHttp = UseHttpBox.IsChecked == true;
+        // The key is taken once, so the stored entry names the file the link was made for.
+        var key = _selectedKey;
 
         try
         {
             var url = await _client.GetShareableLinkAsync(
-                _selectedKey,
+                key,
                 TimeSpan.FromHours(hours),
                 useHttp);
             LinkText.Text = url;
@@ -203,7 +210,7 @@ public partial class FileLinkWindow : Window
                 {
                     DriveId = _selectedDrive.Id,
                     DriveDisplayName = _selectedDrive.DisplayName,
-                    Key = _selectedKey,
+                    Key = key,
                     Url = url,
                     ExpiresAtUtc = DateTime.UtcNow.AddHours(hours),
                 });
@@ -211,7 +218,7 @@ public partial class FileLinkWindow : Window
         }
         catch (Exception ex)
         {
-            Log.Error(ex, "Failed to generate shareable link for {Key}", _selectedKey);
+            Log.Error(ex, "Failed to generate shareable link for {Key}", key);
             MessageBox.Show(this, S3Driver.SettingsApp.Localization.Strings.Format("LinkGenerationFailed", ex.Message),
                 S3Driver.SettingsApp.Localization.Strings.Get("MsgBoxTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
         }

@@ -65,11 +65,15 @@ public partial class VersionHistoryWindow : Window
         RestoreButton.IsEnabled = false;
         StatusText.Text = string.Empty;
 
+        var client = _client;
+        var prefix = _currentPrefix;
         try
         {
             // Folders first, then files, each sorted by key.
             // Only the last path segment is shown as the item name; the full Key is kept.
             var objects = await _client.ListObjectsAsync(_currentPrefix);
+            // A listing that a later drive or folder has replaced is dropped.
+            if (client != _client || prefix != _currentPrefix) return;
             ItemsList.ItemsSource = objects
                 .OrderByDescending(i => i.IsPrefix)
                 .ThenBy(i => i.Key)
@@ -140,6 +144,8 @@ public partial class VersionHistoryWindow : Window
         try
         {
             var versions = await _client.ListVersionsAsync(item.Key);
+            // Versions of a file that is no longer selected are dropped.
+            if (ItemsList.SelectedItem != item) return;
             // An empty version list leaves the grid empty and the Restore button disabled.
             if (versions.Count == 0)
             {
