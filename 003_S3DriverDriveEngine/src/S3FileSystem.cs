@@ -597,6 +597,8 @@ internal sealed class S3FileSystem : FileSystemBase
         _statCache.Invalidate(newKey);
         _listCache.Invalidate(ParentPrefix(oldKey));
         _listCache.Invalidate(ParentPrefix(newKey));
+        _listCache.Invalidate(oldKey + "/");
+        _listCache.Invalidate(newKey + "/");
         // The cache entry is dropped instead of moved, so the first read under the new name
         // downloads again.
         _contentCache?.Remove(oldKey);

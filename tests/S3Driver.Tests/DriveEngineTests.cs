@@ -91,6 +91,7 @@ public class DriveEngineTests
         Assert.Equal(NtStatus.Success, drive.FileSystem.Rename(null!, dir, "\\dir", "\\moved", false));
         drive.CloseHandle(dir);
         Assert.Equal(["b.txt", "moved/", "moved/inner.txt"], (await drive.Bucket.ListAllKeysAsync("")).Order());
+        Assert.Equal([".", "..", "inner.txt"], drive.List("\\moved").Select(e => e.Name));
 
         Assert.Equal(NtStatus.Success, drive.Open("\\moved", out dir));
         Assert.Equal(NtStatus.DirectoryNotEmpty, drive.FileSystem.CanDelete(null!, dir, "\\moved"));
