@@ -6,6 +6,7 @@ using S3Driver.Common.Models;
 using S3Driver.Common.Offline;
 using S3Driver.Common.S3;
 using S3Driver.Common.Usage;
+using S3Driver.DriveEngine.Interop;
 using Serilog;
 
 namespace S3Driver.DriveEngine;
@@ -106,7 +107,7 @@ public sealed class DriveMountManager : IDisposable
                 Prefix = settings.ShowAsFixedDisk ? null : $@"\S3Driver\{settings.Connection.BucketName}"
             };
             var status = host.Mount($"{settings.DriveLetter}:");
-            if (status != 0)
+            if (status != NtStatus.Success)
             {
                 host.Dispose();
                 client.Dispose();

@@ -15,6 +15,7 @@ using S3Driver.Common.Models;
 using S3Driver.Common.Offline;
 using S3Driver.Common.S3;
 using S3Driver.Common.Security;
+using S3Driver.DriveEngine.Interop;
 using Serilog;
 using FileInfo = Fsp.Interop.FileInfo;
 
@@ -92,7 +93,7 @@ internal sealed class S3FileSystem : FileSystemBase
     public override int ExceptionHandler(Exception ex)
     {
         Log.Error(ex, "Unhandled exception in WinFsp callback");
-        return unchecked((int)0xC00000E9);
+        return NtStatus.UnexpectedIoError;
     }
 
     // ---------------------------------------------------------------- metadata
@@ -104,7 +105,7 @@ internal sealed class S3FileSystem : FileSystemBase
         VolumeInfo.TotalSize = 1099511627776L;
         VolumeInfo.FreeSize = 549755813888L;
         VolumeInfo.SetVolumeLabel(_settings.DisplayName);
-        return 0;
+        return NtStatus.Success;
     }
 
     private static readonly byte[] DefaultSecurityDescriptor = BuildDefaultSecurityDescriptor();
@@ -128,7 +129,7 @@ internal sealed class S3FileSystem : FileSystemBase
         if (key.Length == 0)
         {
             FileAttributes = (uint)System.IO.FileAttributes.Directory;
-            return 0;
+            return NtStatus.Success;
         }
         if (TryStat(key, out var isDir, out var size, out var modified))
         {
@@ -138,10 +139,10 @@ internal sealed class S3FileSystem : FileSystemBase
             // ReadOnly is added on top of the other attributes here so Windows refuses writes
             // before any callback runs.
             if (_settings.ReadOnly) FileAttributes |= (uint)System.IO.FileAttributes.ReadOnly;
-            return 0;
+            return NtStatus.Success;
         }
         FileAttributes = 0;
-        return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+        return NtStatus.ObjectNameNotFound;
     }
 
     public override int Create(string FileName, uint CreateOptions, uint GrantedAccess,
@@ -153,7 +154,7 @@ internal sealed class S3FileSystem : FileSystemBase
         FileDesc = null;
         FileInfo = default;
         NormalizedName = FileName;
-        if (_settings.ReadOnly) return unchecked((int)0xC00000A2); // STATUS_MEDIA_WRITE_PROTECTED
+        if (_settings.ReadOnly) return NtStatus.MediaWriteProtected;
 
         var key = S3PathUtil.ToKey(FileName);
         var isDirectory = (CreateOptions & FILE_DIRECTORY_FILE) != 0;
@@ -181,7 +182,7 @@ internal sealed class S3FileSystem : FileSystemBase
         // new file exists only in memory and is first uploaded when its handle is cleaned up.
         FileDesc = desc;
         FileInfo = desc.Info;
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int Open(string FileName, uint CreateOptions, uint GrantedAccess,
@@ -200,11 +201,11 @@ internal sealed class S3FileSystem : FileSystemBase
             FillDirectoryInfo(ref root.Info);
             FileDesc = root;
             FileInfo = root.Info;
-            return 0;
+            return NtStatus.Success;
         }
 
         if (!TryStatEntry(key, out var entry))
-            return unchecked((int)0xC0000034);
+            return NtStatus.ObjectNameNotFound;
 
         var desc = new S3FileDesc { Key = key, IsDirectory = entry.IsDirectory };
         if (entry.IsDirectory)
@@ -218,14 +219,14 @@ internal sealed class S3FileSystem : FileSystemBase
         }
         FileDesc = desc;
         FileInfo = desc.Info;
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int Overwrite(object FileNode, object FileDesc, uint FileAttributes,
         bool ReplaceFileAttributes, ulong AllocationSize, out Fsp.Interop.FileInfo FileInfo)
     {
         var desc = (S3FileDesc)FileDesc;
-        if (_settings.ReadOnly) { FileInfo = desc.Info; return unchecked((int)0xC00000A2); }
+        if (_settings.ReadOnly) { FileInfo = desc.Info; return NtStatus.MediaWriteProtected; }
         lock (desc.SyncRoot)
         {
             desc.ReleaseContentStream();
@@ -238,7 +239,7 @@ internal sealed class S3FileSystem : FileSystemBase
         _statCache.Invalidate(desc.Key);
         _listCache.Invalidate(ParentPrefix(desc.Key));
         _contentCache?.Remove(desc.Key);
-        return 0;
+        return NtStatus.Success;
     }
 
     public override void Cleanup(object FileNode, object FileDesc, string? FileName, uint Flags)
@@ -428,10 +429,10 @@ internal sealed class S3FileSystem : FileSystemBase
         lock (desc.SyncRoot)
         {
             try { EnsureMaterialized(desc); }
-            catch (EncryptedContentBlockedException) { return unchecked((int)0xC0000022); }
+            catch (EncryptedContentBlockedException) { return NtStatus.AccessDenied; }
             var stream = desc.ContentStream!;
             // A read at or past the end returns the end-of-file status rather than zero bytes.
-            if ((long)Offset >= stream.Length) return unchecked((int)0xC0000011); // EOF
+            if ((long)Offset >= stream.Length) return NtStatus.EndOfFile;
             stream.Seek((long)Offset, SeekOrigin.Begin);
             // Length is capped to the bytes left, e.g. offset 90 on a 100-byte file with Length
             // 4096 reads 10 bytes.
@@ -440,7 +441,7 @@ internal sealed class S3FileSystem : FileSystemBase
             var read = stream.Read(managed, 0, count);
             Marshal.Copy(managed, 0, Buffer, read);
             BytesTransferred = (uint)read;
-            return 0;
+            return NtStatus.Success;
         }
     }
 
@@ -450,11 +451,11 @@ internal sealed class S3FileSystem : FileSystemBase
     {
         BytesTransferred = 0;
         var desc = (S3FileDesc)FileDesc;
-        if (_settings.ReadOnly) { FileInfo = desc.Info; return unchecked((int)0xC00000A2); }
+        if (_settings.ReadOnly) { FileInfo = desc.Info; return NtStatus.MediaWriteProtected; }
         lock (desc.SyncRoot)
         {
             try { EnsureMaterialized(desc); }
-            catch (EncryptedContentBlockedException) { FileInfo = desc.Info; return unchecked((int)0xC0000022); }
+            catch (EncryptedContentBlockedException) { FileInfo = desc.Info; return NtStatus.AccessDenied; }
             var stream = desc.ContentStream!;
             // Appends ignore Offset and start at the current length of the materialized content.
             long position = WriteToEndOfFile ? stream.Length : (long)Offset;
@@ -462,7 +463,7 @@ internal sealed class S3FileSystem : FileSystemBase
             {
                 // Constrained I/O may not extend the file: a write starting at or past the end
                 // transfers nothing, and one crossing the end is cut short at it.
-                if (position >= stream.Length) { BytesTransferred = 0; FillFileInfo(ref desc.Info, stream.Length); FileInfo = desc.Info; return 0; }
+                if (position >= stream.Length) { BytesTransferred = 0; FillFileInfo(ref desc.Info, stream.Length); FileInfo = desc.Info; return NtStatus.Success; }
                 Length = (uint)Math.Min(Length, stream.Length - position);
             }
             var managed = new byte[Length];
@@ -475,7 +476,7 @@ internal sealed class S3FileSystem : FileSystemBase
             desc.Dirty = true;
             FillFileInfo(ref desc.Info, stream.Length);
             FileInfo = desc.Info;
-            return 0;
+            return NtStatus.Success;
         }
     }
 
@@ -484,7 +485,7 @@ internal sealed class S3FileSystem : FileSystemBase
         var desc = (S3FileDesc)FileDesc;
         // Content reaches storage only in Cleanup, so flushing has nothing to send.
         FileInfo = desc.Info;
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int GetFileInfo(object FileNode, object FileDesc, out Fsp.Interop.FileInfo FileInfo)
@@ -498,7 +499,7 @@ internal sealed class S3FileSystem : FileSystemBase
                 FillFileInfo(ref desc.Info, desc.ContentStream.Length);
             FileInfo = desc.Info;
         }
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int SetBasicInfo(object FileNode, object FileDesc, uint FileAttributes,
@@ -518,51 +519,51 @@ internal sealed class S3FileSystem : FileSystemBase
             if (FileAttributes != uint.MaxValue) desc.Info.FileAttributes = FileAttributes;
             FileInfo = desc.Info;
         }
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int SetFileSize(object FileNode, object FileDesc, ulong NewSize,
         bool SetAllocationSize, out Fsp.Interop.FileInfo FileInfo)
     {
         var desc = (S3FileDesc)FileDesc;
-        if (_settings.ReadOnly) { FileInfo = desc.Info; return unchecked((int)0xC00000A2); }
+        if (_settings.ReadOnly) { FileInfo = desc.Info; return NtStatus.MediaWriteProtected; }
         // Allocation size has no meaning for an object in a bucket and is accepted without change.
-        if (SetAllocationSize) { FileInfo = desc.Info; return 0; }
+        if (SetAllocationSize) { FileInfo = desc.Info; return NtStatus.Success; }
         lock (desc.SyncRoot)
         {
             try { EnsureMaterialized(desc); }
-            catch (EncryptedContentBlockedException) { FileInfo = desc.Info; return unchecked((int)0xC0000022); }
+            catch (EncryptedContentBlockedException) { FileInfo = desc.Info; return NtStatus.AccessDenied; }
             desc.ContentStream!.SetLength((long)NewSize);
             desc.Dirty = true;
             FillFileInfo(ref desc.Info, (long)NewSize);
             FileInfo = desc.Info;
         }
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int CanDelete(object FileNode, object FileDesc, string FileName)
     {
-        if (_settings.ReadOnly) return unchecked((int)0xC00000A2);
+        if (_settings.ReadOnly) return NtStatus.MediaWriteProtected;
         var desc = (S3FileDesc)FileDesc;
         if (desc.IsDirectory)
         {
             // Any object under "key/" blocks the delete; the listing leaves out the directory's
             // own marker object.
             var children = _s3.ListObjectsAsync(desc.Key + "/").GetAwaiter().GetResult();
-            if (children.Count > 0) return unchecked((int)0xC0000101); // directory not empty
+            if (children.Count > 0) return NtStatus.DirectoryNotEmpty;
         }
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int Rename(object FileNode, object FileDesc, string FileName,
         string NewFileName, bool ReplaceIfExists)
     {
-        if (_settings.ReadOnly) return unchecked((int)0xC00000A2);
+        if (_settings.ReadOnly) return NtStatus.MediaWriteProtected;
         var desc = (S3FileDesc)FileDesc;
         var oldKey = S3PathUtil.ToKey(FileName);
         var newKey = S3PathUtil.ToKey(NewFileName);
         if (!ReplaceIfExists && TryStat(newKey, out _, out _, out _))
-            return unchecked((int)0xC0000035); // STATUS_OBJECT_NAME_COLLISION
+            return NtStatus.ObjectNameCollision;
 
         if (desc.IsDirectory)
         {
@@ -604,20 +605,20 @@ internal sealed class S3FileSystem : FileSystemBase
         _contentCache?.Remove(oldKey);
         ActivityLog.Renamed(oldKey, newKey);
         _operationLog?.Record(_settings.Id, OperationEventType.FileRenamed, oldKey + " -> " + newKey);
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int GetSecurity(object FileNode, object FileDesc,
         ref byte[] SecurityDescriptor)
     {
         SecurityDescriptor = DefaultSecurityDescriptor;
-        return 0;
+        return NtStatus.Success;
     }
 
     public override int SetSecurity(object FileNode, object FileDesc, AccessControlSections Sections,
         byte[] SecurityDescriptor)
     {
-        return 0;
+        return NtStatus.Success;
     }
 
     public override bool ReadDirectoryEntry(object FileNode, object FileDesc, string Pattern,
