@@ -152,10 +152,6 @@ public sealed class TrayIconManager : IDisposable
                     ? Localization.Strings.Get("DriveMounted")
                     : Localization.Strings.Get("DriveNotMounted");
                 string label = $"{drive.DriveLetter}: {drive.DisplayName} ({status})";
-                // The copy gives each click handler its own drive reference rather than sharing
-                // the loop variable.
-                var capturedDrive = drive;
-
                 menu.Items.Add(CreateItem(label, (_, _) =>
                 {
                     // Only mounting is blocked by an expired licence; unmounting is always
@@ -171,14 +167,14 @@ public sealed class TrayIconManager : IDisposable
 
                     try
                     {
-                        if (isMounted) _mountManager.Unmount(capturedDrive.Id);
+                        if (isMounted) _mountManager.Unmount(drive.Id);
                         else
                         {
                             // The cached policy is loaded on every mount click and applied to the
                             // drive before mounting. Failures here surface through the same catch
                             // as mount errors.
                             LicensePolicy policy = new AppSettingsStore(null).LoadCachedPolicy();
-                            _mountManager.Mount(LicensePolicyEnforcer.ApplyPolicy(capturedDrive, policy));
+                            _mountManager.Mount(LicensePolicyEnforcer.ApplyPolicy(drive, policy));
                         }
                         // Refreshing keeps the Settings window's mount indicators in step with the
                         // change made from the tray.
@@ -186,7 +182,7 @@ public sealed class TrayIconManager : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        Serilog.Log.Error(ex, "Tray mount/unmount toggle failed for {DisplayName}", capturedDrive.DisplayName);
+                        Serilog.Log.Error(ex, "Tray mount/unmount toggle failed for {DisplayName}", drive.DisplayName);
                         ShowBalloon(
                             Localization.Strings.Get("AppTitle"),
                             Localization.Strings.Format("TrayOperationFailed", ex.Message),
@@ -199,7 +195,7 @@ public sealed class TrayIconManager : IDisposable
                 {
                     // The leading spaces indent the resume item visually under its drive entry.
                     string resumeLabel = "    " + Localization.Strings.Format("TrayResumeSync", drive.DisplayName);
-                    menu.Items.Add(CreateItem(resumeLabel, (_, _) => _mountManager.ResumeAfterAnomaly(capturedDrive.Id)));
+                    menu.Items.Add(CreateItem(resumeLabel, (_, _) => _mountManager.ResumeAfterAnomaly(drive.Id)));
                 }
             }
         }

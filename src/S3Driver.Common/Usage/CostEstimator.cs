@@ -19,11 +19,11 @@ public static class CostEstimator
     {
         // Each request class is priced per 1,000 calls, so 2,500 PUTs at 0.005 per 1,000 cost
         // 0.0125.
-        decimal putCost = (decimal)stats.PutRequests / 1000m * pricing.PutRequestPricePer1000;
+        decimal putCost = stats.PutRequests / 1000m * pricing.PutRequestPricePer1000;
         // HEAD requests are billed at the GET rate, so they are folded into the GET count here.
-        decimal getCost = (decimal)(stats.GetRequests + stats.HeadRequests) / 1000m * pricing.GetRequestPricePer1000;
-        decimal listCost = (decimal)stats.ListRequests / 1000m * pricing.ListRequestPricePer1000;
-        decimal deleteCost = (decimal)stats.DeleteRequests / 1000m * pricing.DeleteRequestPricePer1000;
+        decimal getCost = (stats.GetRequests + stats.HeadRequests) / 1000m * pricing.GetRequestPricePer1000;
+        decimal listCost = stats.ListRequests / 1000m * pricing.ListRequestPricePer1000;
+        decimal deleteCost = stats.DeleteRequests / 1000m * pricing.DeleteRequestPricePer1000;
 
         // This uses binary gigabytes: 1,073,741,824 bytes divide down to exactly 1 GB. Upload
         // bytes are never priced.
