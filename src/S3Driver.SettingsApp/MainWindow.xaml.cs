@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // 安全1: 削除対象は明示的に選択された行 1 件のみ - 全件削除などは行わない。
+        // 削除対象は明示的に選択された行 1 件のみ - 全件削除などは行わない。
         var result = MessageBox.Show(
             this,
             Strings.Format("ConfirmDeleteDrive", item.DisplayName),

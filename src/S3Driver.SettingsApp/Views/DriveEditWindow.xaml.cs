@@ -481,9 +481,9 @@ public partial class DriveEditWindow : Window
             return;
         }
 
-        var megabytes = FormatBytes(stats.BytesServedFromCache);
+        var servedSize = FormatBytes(stats.BytesServedFromCache);
         CacheStatsText.Text = Strings.Format(
-            "CacheStatsSummary", stats.Hits, stats.Misses, stats.HitRatePercent, megabytes);
+            "CacheStatsSummary", stats.Hits, stats.Misses, stats.HitRatePercent, servedSize);
     }
 
     /// <summary>
